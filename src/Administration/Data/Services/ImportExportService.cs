@@ -19,6 +19,7 @@ using System.Reflection;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
+using Group = Administration.Data.Models.Structure.Group;
 
 namespace Administration.Data.Services
 {

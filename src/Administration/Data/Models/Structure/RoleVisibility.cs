@@ -14,4 +14,9 @@ public enum RoleVisibility
 
     External = 3,
     ExternalOrganisation = 4,
+
+    /// <summary>
+    /// Another name for Self: a plain user's role, which is not an admin role.
+    /// </summary>
+    Standard = Self,
 }
