@@ -56,6 +56,8 @@ public class VirusScanServiceTests
     [Fact]
     public void Constructor_PortNotANumber_Throws()
     {
-        Assert.Throws<ArgumentOutOfRangeException>(() => new VirusScanService("127.0.0.1", "clamd"));
+        var exception = Assert.Throws<ArgumentOutOfRangeException>(() => new VirusScanService("127.0.0.1", "clamd"));
+
+        Assert.Equal("port", exception.ParamName);
     }
 }

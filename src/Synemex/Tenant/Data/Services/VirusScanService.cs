@@ -30,7 +30,7 @@ namespace Synemex.Tenant.Data.Services
             // client is built.
             if (!int.TryParse(port, out var portInt))
             {
-                throw new ArgumentOutOfRangeException("Argument 'port' must be an integer.");
+                throw new ArgumentOutOfRangeException(nameof(port), "Argument 'port' must be an integer.");
             }
 
             _client = new ClamClient(host, portInt);
