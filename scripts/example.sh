@@ -9,7 +9,7 @@ if [ -z "$file" ] || [ ! -f "$file" ]; then
 fi
 file=$(realpath "$file")
 cd "$(dirname "$0")/.."
-dotnet build examples/UploadExample -v q -nologo -clp:ErrorsOnly
+dotnet build examples/UploadExample -v q -nologo -clp:"ErrorsOnly;NoSummary"
 source scripts/clamd.sh
 source scripts/azurite.sh
 trap 'azurite_stop; clamd_stop' EXIT

@@ -39,6 +39,11 @@ if (scanDetectedVirus)
     return 1;
 }
 
+// Sign-in goes through the Azure CLI only (stubs/az in scripts/example.sh), never a managed-identity probe.
+if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("AZURE_TOKEN_CREDENTIALS")))
+{
+    Environment.SetEnvironmentVariable("AZURE_TOKEN_CREDENTIALS", "AzureCliCredential");
+}
 await new BlobServiceClient(new Uri(accountUrl), new DefaultAzureCredential()).GetBlobContainerClient(containerName).CreateIfNotExistsAsync();
 var storage = new AzureStorageService(NullLogger<AzureStorageService>.Instance,
     Options.Create(new AzureStorageImportConnectionDetails { ImportStorageAccount = accountUrl }));
