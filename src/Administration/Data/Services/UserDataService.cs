@@ -314,6 +314,9 @@ where [Email] = @email
         // The main database insert runs first because its returned id is the key every mirrored
         // system is given; a failure here throws before any verification or mirroring happens.
         var userId = await _connectionProvider.ExecuteScalarStoredProcedureAsync<Guid>(UserCreateSP, new SqlParameter("user", json));
+        // Set before the mirrors, so that the showcase and reporting calls read the new id from
+        // the user even when the progress call fails.
+        user.UserId = userId;
 
         if (sendVerification)
         {
@@ -326,9 +329,6 @@ where [Email] = @email
         {
             await _myprogressUserDataService.CreateUser(user, userId, user.ExternalIdentifier, user.OrganisationId, user.Email, user.Email, tenantId);
 
-            // UserId is set only after the progress call, so that call receives the id as a
-            // separate argument while the showcase and reporting calls can read it from the user.
-            user.UserId = userId;
             // Without a tenant id no tenant lookup is possible, so the showcase mirror is skipped;
             // the progress mirror above still runs.
             if (!string.IsNullOrEmpty(tenantId))
@@ -385,6 +385,7 @@ where [Email] = @email
         string json = JsonSerializer.Serialize(user, _jsonSerializerOptions);
 
         var userId = await _noHierachyConnectionProvider.ExecuteScalarStoredProcedureAsync<Guid>(UserCreateSP, new SqlParameter("user", json));
+        user.UserId = userId;
         if (sendVerification)
         {
             await SendVerification(userId, authToken, tenantId, json);
@@ -393,8 +394,6 @@ where [Email] = @email
         try
         {
             await _myprogressUserDataService.CreateUser(user, userId, user.ExternalIdentifier, user.OrganisationId, user.Email, user.Email, tenantId);
-
-            user.UserId = userId;
 
             // tenantId is parsed here without the null or empty check CreateUser makes; a parse
             // failure is caught by the surrounding block and logged as a progress error.
