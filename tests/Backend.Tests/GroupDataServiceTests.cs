@@ -61,12 +61,13 @@ public class GroupDataServiceTests
     }
 
     [Fact]
-    public async Task GetGroupById_never_returns_a_null_Users_list()
+    public async Task GetGroupById_never_returns_a_null_Users_list_and_gives_null_for_an_unknown_id()
     {
         var groupId = Guid.NewGuid();
         ArrangeStoredGroup(groupId, null);
 
         Assert.Empty((await _service.GetGroupById(groupId)).Users);
+        Assert.Null(await _service.GetGroupById(Guid.NewGuid()));
     }
 
     [Theory]

@@ -489,9 +489,10 @@ public async Task<GroupApiModel> GetGroupByReferenceInHierarchyAsync(string refe
 
         public async Task<Group> GetGroupById(Guid id)
         {
-            // Users is never left null, so callers can loop over members without a check.
+            // Users of a found group is never left null, so callers can loop over members without
+            // a check; an unknown id gives null.
             var group = await _connectionProvider.ExecuteQueryAsync<Group>(GetGroupByIdSQL, new SqlParameter("groupId", id));
-            if (group.Users == null)
+            if (group is not null && group.Users == null)
             {
                 group.Users = new();
             }
@@ -742,7 +743,7 @@ public async Task<GroupApiModel> GetGroupByReferenceInHierarchyAsync(string refe
         public async Task<Group> GetGroupByIdNonHierarchy(Guid id)
         {
             var group = await _noHierachyConnectionProvider.ExecuteQueryAsync<Group>(GetGroupByIdSQL, new SqlParameter("groupId", id));
-            if (group.Users == null)
+            if (group is not null && group.Users == null)
             {
                 group.Users = new();
             }
