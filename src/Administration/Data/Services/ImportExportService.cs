@@ -1369,7 +1369,7 @@ namespace Administration.Data.Services
                 }
             }
 
-            if (userRecord.UserStatusName != null)
+            if (!string.IsNullOrWhiteSpace(userRecord.UserStatusName))
             {
                 var userStatus = userStatuses.FirstOrDefault(us =>
                     us.Name.Any(kvp => kvp.Value == userRecord.UserStatusName.Trim()));
