@@ -10,13 +10,13 @@ public class ClamClient
 {
     private const int ChunkSize = 64 * 1024;
 
-    public string Server { get; }
-    public int Port { get; }
+    private readonly string _server;
+    private readonly int _port;
 
     public ClamClient(string server, int port)
     {
-        Server = server;
-        Port = port;
+        _server = server;
+        _port = port;
     }
 
     /// <summary>
@@ -26,7 +26,7 @@ public class ClamClient
     public async Task<ClamScanResult> SendAndScanFileAsync(byte[] fileData)
     {
         using var client = new TcpClient();
-        await client.ConnectAsync(Server, Port);
+        await client.ConnectAsync(_server, _port);
         await using var stream = client.GetStream();
 
         await stream.WriteAsync(Encoding.ASCII.GetBytes("zINSTREAM\0"));
