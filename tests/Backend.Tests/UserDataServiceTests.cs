@@ -80,6 +80,32 @@ public class UserDataServiceTests
         await _reporting.Received(1).CreateUser(Arg.Is<User>(u => u.UserId == _newId), _tenantId);
     }
 
+    [Fact]
+    public async Task UpdateUser_rethrows_a_failed_update_and_mirrors_nothing()
+    {
+        _db.ExecuteNonQueryStoredProcedureAsync("sp_UserUpdate", Arg.Any<SqlParameter[]>()).Returns(Task.FromException(new InvalidOperationException()));
+
+        await Assert.ThrowsAsync<InvalidOperationException>(() => _service.UpdateUser(_newId, new User(), _tenantId, Guid.Empty));
+        Assert.Empty(_progress.ReceivedCalls());
+        Assert.Empty(_myusers.ReceivedCalls());
+        Assert.Empty(_reporting.ReceivedCalls());
+    }
+
+    [Fact]
+    public async Task CreateUserBulk_reads_the_new_users_back_with_no_parameter_it_does_not_pass()
+    {
+        var ids = new List<Guid> { _newId };
+        var users = new List<User> { new() { UserId = _newId } };
+        _db.ExecuteListScalarQueryStoredProcedureAsync<Guid>("sp_UserCreateBulk", Arg.Any<SqlParameter[]>()).Returns(ids);
+        string sql = null;
+        SqlParameter[] passed = null;
+        _db.ExecuteListQueryAsync<User>(Arg.Do<string>(s => sql = s), Arg.Do<SqlParameter[]>(ps => passed = ps)).Returns(users);
+
+        Assert.Same(users, await _service.CreateUserBulk(new List<User> { new() }));
+        Assert.Equal("ids", passed.Single().ParameterName);
+        Assert.All(System.Text.RegularExpressions.Regex.Matches(sql, @"@(\w+)"), m => Assert.Contains(passed, p => p.ParameterName == m.Groups[1].Value));
+    }
+
     [Theory]
     [InlineData("https://mp", "token", true)]
     [InlineData(null, "token", false)]

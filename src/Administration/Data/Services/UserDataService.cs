@@ -36,7 +36,6 @@ FOR JSON PATH, WITHOUT_ARRAY_WRAPPER
         select vug.* 
         from [dbo].[vw_User_Get] as vug
         inner join @ids as i on vug.userid = i.GuidId
-        where userid = @UserId
         FOR JSON PATH
         ";
     
@@ -436,7 +435,7 @@ where [Email] = @email
         if (!string.IsNullOrEmpty(tenantId))
         {
             var tenant = await _tenantDataService.GetTenant(new Guid(tenantId));
-            var mpUrl = tenant.PrimaryUrl;
+            var mpUrl = tenant?.PrimaryUrl;
 
             if (string.IsNullOrEmpty(json))
             {
@@ -512,9 +511,9 @@ where [Email] = @email
     }
 
     /// <summary>
-    /// The main database update, each mirror and the reporting update are each wrapped separately,
-    /// so one failing step does not stop the others; the method still returns the row as it now
-    /// reads from the main database.
+    /// A failure of the main database update is logged and rethrown before any mirror runs. Each
+    /// mirror and the reporting update are wrapped separately, so one failing mirror does not stop
+    /// the others; the method returns the row as it now reads from the main database.
     /// </summary>
     public async Task<User> UpdateUser(Guid id, User user, string tenantId, Guid originalOrganisationId)
     {
@@ -526,7 +525,11 @@ where [Email] = @email
                                                                     new SqlParameter("userId", id),
                                                                     new SqlParameter("user", json));
         }
-        catch (Exception ex) { }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Error updating user");
+            throw;
+        }
 
         try
         {
@@ -640,7 +643,7 @@ where [Email] = @email
         }
         catch (Exception ex)
         {
-
+            _logger.LogError(ex, "Error updating user in myprogress");
         }
 
         // Not wrapped, so a reporting failure propagates after the main and mirrored updates are
@@ -789,7 +792,7 @@ where [Email] = @email
         }
         catch (Exception ex)
         {
-            throw new Exception();
+            throw;
         }
     }
     /// <summary>
