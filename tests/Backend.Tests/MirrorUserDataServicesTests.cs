@@ -17,6 +17,10 @@ public class MirrorUserDataServicesTests
     private readonly ITenantDataService _tenants = Substitute.For<ITenantDataService>();
     private readonly Guid _tenantId = Guid.NewGuid();
 
+    private MyusersUserDataService Myusers() => new MyusersUserDataService(_settings, NullLogger<MyusersUserDataService>.Instance,
+        Options.Create(new ConfiguredAppSettings { AppConfigLabel = "label" }), Options.Create(new MyshowcaseSettings()),
+        Substitute.For<IRoleDataService>(), Substitute.For<IGroupTypeDataService>(), Substitute.For<IUserStatusDataService>(), _tenants);
+
     [Theory]
     [InlineData("CreateGroup", "model")]
     [InlineData("UpdateGroup", "model")]
@@ -26,9 +30,7 @@ public class MirrorUserDataServicesTests
     [InlineData("DeleteOrgOrGroup", "id")]
     public async Task Myusers_refuses_a_missing_model_user_or_id_before_any_lookup(string method, string paramName)
     {
-        var service = new MyusersUserDataService(_settings, NullLogger<MyusersUserDataService>.Instance,
-            Options.Create(new ConfiguredAppSettings { AppConfigLabel = "label" }), Options.Create(new MyshowcaseSettings()),
-            Substitute.For<IRoleDataService>(), Substitute.For<IGroupTypeDataService>(), Substitute.For<IUserStatusDataService>(), _tenants);
+        var service = Myusers();
         var id = Guid.NewGuid();
         var tenant = _tenantId.ToString();
         Func<Task> call = method switch
@@ -44,6 +46,16 @@ public class MirrorUserDataServicesTests
         Assert.Equal(paramName, (await Assert.ThrowsAsync<ArgumentNullException>(call)).ParamName);
         Assert.Empty(_settings.ReceivedCalls());
         Assert.Empty(_tenants.ReceivedCalls());
+    }
+
+    // The settings double gives an empty connection string, so every write fails at once.
+    [Fact]
+    public async Task Myusers_UpdateUser_rethrows_a_failed_write()
+    {
+        var service = Myusers();
+
+        await Assert.ThrowsAsync<InvalidOperationException>(() =>
+            service.UpdateUser(new User { Email = "ann@x.org" }, Guid.NewGuid(), Guid.NewGuid().ToString(), _tenantId.ToString(), Guid.NewGuid()));
     }
 
     private MyprogressUserDataService Myprogress(List<LocalizationModel> languages)

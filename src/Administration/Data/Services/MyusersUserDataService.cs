@@ -81,7 +81,7 @@ public class MyusersUserDataService : ExternalUserDataService, IMyusersUserDataS
 
             var connStringMyusers = await GetConnectionString(MYUSERSDB);
             var connStringMyroles = await GetConnectionString(MYROLESDB);
-            foreach (var user in model.Users)
+            foreach (var user in model.Users ?? new List<User>())
             {
                 var groupRole = await _roleDataService.GetRoleByUserId(user.UserId, organisationId.ToString());
                 if(user.GroupRoleId.HasValue)
@@ -337,7 +337,7 @@ public class MyusersUserDataService : ExternalUserDataService, IMyusersUserDataS
 ";
 
         using var conn = new SqlConnection(myUsersConnectionString);
-        await conn.ExecuteReaderAsync(sql, new
+        var result = await conn.ExecuteScalarAsync<string>(sql, new
         {
             organisationId = organisationId,
             name = name,
@@ -349,6 +349,10 @@ public class MyusersUserDataService : ExternalUserDataService, IMyusersUserDataS
             CreatedBy = createdBy,
             orgType = orgType
         });
+        if (result != "Success")
+        {
+            throw new InvalidOperationException($"Problem creating organisation {organisationId}: {result}");
+        }
     }
 
     private async Task UpdateOrgOrGroup(Guid organisationId, Organisation model, string tenantId, int type, string defaultLanguageCode, string updatedBy)
@@ -619,6 +623,7 @@ public class MyusersUserDataService : ExternalUserDataService, IMyusersUserDataS
             catch (Exception ex)
             {
                 _logger.LogError(ex, $"Problem updating user record for user {userId}");
+                throw;
             }
             
             try
@@ -628,6 +633,7 @@ public class MyusersUserDataService : ExternalUserDataService, IMyusersUserDataS
             catch (Exception ex)
             {
                 _logger.LogError(ex, $"Problem updating user record for user {userId}");
+                throw;
             }
         }
         catch (Exception ex)
@@ -903,9 +909,6 @@ public class MyusersUserDataService : ExternalUserDataService, IMyusersUserDataS
             groupIds.Add(new Guid(organisationId));
         }
 
-        await DeleteNonExistentOrgRecords(userId, groupIds, isAdmin, connStringMyusers);
-        await DeleteNonExistentUserRoleAllocationRecords(userId, groupIds, userId, tenantId, connStringMyroles);
-
         if (isOrganisationRole && Guid.TryParse(organisationId, out Guid orgId))
         {
             // update user archived status (must be not archived FIRST when un-archiving so that we can add allocations)
@@ -932,6 +935,10 @@ public class MyusersUserDataService : ExternalUserDataService, IMyusersUserDataS
                 } 
             }
         }
+
+        // memberships not listed are removed after un-archiving, which restores every one under the organisation
+        await DeleteNonExistentOrgRecords(userId, groupIds, isAdmin, connStringMyusers);
+        await DeleteNonExistentUserRoleAllocationRecords(userId, groupIds, userId, tenantId, connStringMyroles);
         
         if(user.Groups != null)
         {
@@ -1081,13 +1088,16 @@ public class MyusersUserDataService : ExternalUserDataService, IMyusersUserDataS
                 SET DeletedOn = NULL, DeletedBy = NULL
                 WHERE Id = @organisationId AND DeletedOn IS NOT NULL AND RootId = @tenantId
 
-                UPDATE ef_OrganisationUser
-                SET DeletedOn = NULL, DeletedBy = NULL
-                WHERE OrganisationId = @organisationId AND DeletedOn IS NOT NULL
+                IF @@ROWCOUNT > 0
+                BEGIN
+                    UPDATE ef_OrganisationUser
+                    SET DeletedOn = NULL, DeletedBy = NULL
+                    WHERE OrganisationId = @organisationId AND DeletedOn IS NOT NULL
 
-                UPDATE ef_OrganisationAdministrator
-                SET DeletedOn = NULL, DeletedBy = NULL
-                WHERE OrganisationId = @organisationId AND DeletedOn IS NOT NULL
+                    UPDATE ef_OrganisationAdministrator
+                    SET DeletedOn = NULL, DeletedBy = NULL
+                    WHERE OrganisationId = @organisationId AND DeletedOn IS NOT NULL
+                END
 
                 COMMIT TRANSACTION
                 SET @Result = 'Success'
@@ -1141,7 +1151,7 @@ public class MyusersUserDataService : ExternalUserDataService, IMyusersUserDataS
     {
         if (role == null)
         {
-            return true;
+            return false;
         }
 
         return role.Visibility switch
@@ -1191,6 +1201,7 @@ public class MyusersUserDataService : ExternalUserDataService, IMyusersUserDataS
         try
         {
             var result = await client.PostAsJsonAsync(url, data);
+            result.EnsureSuccessStatusCode();
             return result.IsSuccessStatusCode;
         }
         catch (HttpRequestException ex)
@@ -1226,7 +1237,7 @@ public class MyusersUserDataService : ExternalUserDataService, IMyusersUserDataS
         var myUsersConnectionString = await GetConnectionString(MYUSERSDB);
         var checkSql = @"
                 SELECT 1 FROM ef_Organisation
-                WHERE Id = @organisationId AND DeletedOn IS NULL
+                WHERE Id = @organisationId
             ";
 
         using var conn = new SqlConnection(myUsersConnectionString);
