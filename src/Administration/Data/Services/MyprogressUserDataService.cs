@@ -597,8 +597,8 @@ WHERE o2.id = @organisationId
 
         }
         /// <summary>
-        /// Upserts a group. A group that is missing or soft-deleted is created first, and then the
-        /// update below still runs.
+        /// Upserts a group. A group that is missing is created first, and then the update below
+        /// still runs.
         /// </summary>
         public async Task UpdateGroup(Guid groupId, Guid parentId, Group model, string tenantId)
         {
@@ -755,8 +755,8 @@ DELETE FROM [dbo].[aspnet_Users] WHERE UserID =@userId";
                 // name and email.
                 await CreateUser(user, userId, externalIdentifier, organisationId, user.Email, user.Email, tenantId);
             }
-            // User name and membership email are kept equal to the profile email. Both the plain
-            // and the Lowered columns receive the value exactly as given.
+            // User name and membership email are kept equal to the profile email; the Lowered
+            // columns receive it in lower case.
             await CreateUpdateProfile(userId, "Email", user.Email, connString);
             await CreateUpdateUsername(userId, user.Email, connString);
             await CreateUpdateMembership(userId, user.Email, connString);
@@ -781,7 +781,7 @@ DELETE FROM [dbo].[aspnet_Users] WHERE UserID =@userId";
                 await CreateUpdateProfile(userId, "UniqueIdentifier", user.ExternalIdentifier, connString);
                 await CreateUpdateProfile(userId, "UserId2", user.ExternalIdentifier, connString);
             }
-            var userIds = user.Groups.Select(a => a.GroupId).ToList();
+            var userIds = user.Groups?.Select(a => a.GroupId).ToList();
             // Groups absent from user.Groups are soft-deleted before the listed ones are added.
             await DeleteUsersGroups(userId, userIds, connString);
            
@@ -914,7 +914,7 @@ WHERE Id IN (
         {
             var query = @"UPDATE [dbo].[aspnet_Users]
    SET [UserName] = @email
-      ,[LoweredUserName] = @email
+      ,[LoweredUserName] = LOWER(@email)
       
  WHERE [UserId] =@userId";
 
@@ -936,7 +936,7 @@ WHERE Id IN (
         {
             var query = @"UPDATE [dbo].[aspnet_Membership]
    SET [Email] = @email
-      ,[LoweredEmail] = @email
+      ,[LoweredEmail] = LOWER(@email)
       
  WHERE [UserId] =@userId";
 
@@ -1045,12 +1045,12 @@ WHERE Id IN (
 
         }
         /// <summary>
-        /// True only for an existing, non-deleted row. The bit result is read as an int and
+        /// True for an existing row, soft-deleted or not. The bit result is read as an int and
         /// compared with 1.
         /// </summary>
         async Task<bool> OrganisationExists(Guid organisationId, string connString)
         {
-            const string query = @"select top 1 cast(1 as bit) as [exists] FROM ef_Organisation WHERE Id = @organisationId AND DeletedOn IS NULL";
+            const string query = @"select top 1 cast(1 as bit) as [exists] FROM ef_Organisation WHERE Id = @organisationId";
 
 
             using var connection = new SqlConnection(connString);
