@@ -51,10 +51,13 @@ public class ConverterTests
     [Theory]
     [InlineData("0001-01-01T00:00:00+00:00")]
     [InlineData("9999-12-31T23:59:59.9999999+00:00")]
-    public void Min_and_max_date_are_written_as_null(string value)
+    public void Min_and_max_date_are_written_as_null_and_read_back_as_min(string value)
     {
         var item = new Item { Date = DateTimeOffset.Parse(value, CultureInfo.InvariantCulture) };
 
-        Assert.Equal("""{"Visibility":0,"Date":null}""", JsonSerializer.Serialize(item, Options));
+        var json = JsonSerializer.Serialize(item, Options);
+
+        Assert.Equal("""{"Visibility":0,"Date":null}""", json);
+        Assert.Equal(DateTimeOffset.MinValue, JsonSerializer.Deserialize<Item>(json, Options).Date);
     }
 }

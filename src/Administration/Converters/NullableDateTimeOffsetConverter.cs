@@ -6,13 +6,13 @@ namespace Administration.Converters
 {
     /// <summary>
     /// Despite the name it handles non-nullable DateTimeOffset and uses MinValue or MaxValue dates
-    /// as markers for "no value".
+    /// as markers for "no value". A null is read back as MinValue.
     /// </summary>
     public class NullableDateTimeOffsetConverter : JsonConverter<DateTimeOffset>
     {
         public override DateTimeOffset Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
         {
-            return reader.GetDateTimeOffset();
+            return reader.TokenType == JsonTokenType.Null ? DateTimeOffset.MinValue : reader.GetDateTimeOffset();
         }
 
         public override void Write(Utf8JsonWriter writer, DateTimeOffset value, JsonSerializerOptions options)
