@@ -1,5 +1,6 @@
 using Administration.Data.Models.DTO;
 using Administration.Data.Models.Structure;
+using ClosedXML.Excel;
 using NSubstitute;
 using NSubstitute.ExceptionExtensions;
 using static Backend.Tests.ImportExportFixture;
@@ -156,6 +157,21 @@ public class ImportExportServiceTests
 
         Assert.Null(result.ImportObject);
         Assert.Equal(expected, Assert.Single(result.Messages).Message);
+    }
+
+    [Fact]
+    public async Task ValidateImportRecordsFromStream_BlankHeaderCell_IsNamedAndTheRowsAreRead()
+    {
+        using var workbook = new XLWorkbook(Sheet(UserHeaders, UserRow("Ann", "ann@example.org")));
+        workbook.Worksheet(1).Cell(1, UserHeaders.Length + 1).Style.Fill.BackgroundColor = XLColor.Yellow;
+        var sheet = new MemoryStream();
+        workbook.SaveAs(sheet);
+        sheet.Position = 0;
+
+        var result = Assert.Single(await f.Validate<UserRecord>(sheet));
+
+        Assert.Empty(result.Messages);
+        Assert.Equal("ann@example.org", result.ImportObject.Email);
     }
 
     [Fact]

@@ -1478,9 +1478,9 @@ namespace Administration.Data.Services
             // Gather headers from the first row, handling empty headers
             for (int i = 0; i < worksheet.Columns.Count; i++)
             {
-                // A null cell falls back to a "ColumnN" name. A cell that holds an empty string
+                // A blank cell falls back to a "ColumnN" name. A cell that holds an empty string
                 // stays empty and makes the whole sheet count as empty below.
-                var headerValue = headerRow[i]?.ToString() ?? $"Column{i}";
+                var headerValue = headerRow.IsNull(i) ? $"Column{i}" : headerRow[i].ToString();
                 if (string.IsNullOrEmpty(headerValue))
                 {
                     return new DataTable();
