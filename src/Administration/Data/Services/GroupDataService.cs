@@ -348,7 +348,7 @@ namespace Administration.Data.Services
         private const string GetSimpleGroupByTypeAndOrganisationSQL = @"
          select * 
 from [dbo].[vw_SimpleGroup_Get]
-where groupTypeId = @groupTypeId AND tenantId=@tenantId
+where organisationid = @organisationId AND groupTypeId = @groupTypeId AND tenantId=@tenantId
 FOR JSON PATH
         ";
 
@@ -683,6 +683,7 @@ public async Task<GroupApiModel> GetGroupByReferenceInHierarchyAsync(string refe
         {
             return await _noHierachyConnectionProvider.ExecuteListQueryAsync<Group>(GetSimpleGroupByTypeAndOrganisationSQL,
                 new SqlParameter("groupTypeId", groupTypeId),
+                new SqlParameter("organisationId", organisationId),
            new SqlParameter("tenantId", tenantId)
            );
 
