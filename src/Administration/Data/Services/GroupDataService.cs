@@ -640,8 +640,8 @@ public async Task<GroupApiModel> GetGroupByReferenceInHierarchyAsync(string refe
         }
 
         /// <summary>
-        /// The local delete happens first. All the downstream calls share one try, so a progress
-        /// failure skips the users and reporting deletes without any error reaching the caller.
+        /// The local delete happens first. Each downstream delete has its own try, so a failure in
+        /// one does not skip the others, and no error reaches the caller.
         /// </summary>
         public async Task DeleteGroup(Guid id, string tenantId)
         {
@@ -649,12 +649,20 @@ public async Task<GroupApiModel> GetGroupByReferenceInHierarchyAsync(string refe
             try
             {
                 await _myprogressUserDataService.DeleteOrganisationGroup(id, tenantId);
+            }
+            catch { }
+            try
+            {
                 var t = await _tenantDataService.GetTenant(new Guid(tenantId));
                 if (t != null && t.HasMyShowcase)
                 {
 
                     await _myusersUserDataService.DeleteOrgOrGroup(id, tenantId);
                 }
+            }
+            catch { }
+            try
+            {
                 await _repoReportingDataService.DeleteGroup(id, tenantId);
             }
             catch
@@ -878,7 +886,7 @@ public async Task<GroupApiModel> GetGroupByReferenceInHierarchyAsync(string refe
                     return 0; 
                 }
                 // topLevelOrgId must parse as a Guid here. Otherwise DeleteGroup's tenant lookup
-                // fails, and that failure is swallowed inside DeleteGroup's try.
+                // fails, and that failure is swallowed inside one of DeleteGroup's tries.
                 await DeleteGroup(group.GroupId, topLevelOrgId);
                 return 1;
             }
