@@ -262,7 +262,7 @@ namespace Administration.Data.Services
                             var failureMessage = new ImportReturnMessage
                             {
                                 MessageType = "Error",
-                                Message = "Failed to create " + successfulUser.FirstName[defaultLanguage.Name] + " " + successfulUser.LastName[defaultLanguage.Name]
+                                Message = "Failed to create " + userImport.FirstName[defaultLanguage.Name] + " " + userImport.LastName[defaultLanguage.Name]
                             };
                             importResult.Messages.Add(failureMessage);
                         }
@@ -286,7 +286,7 @@ namespace Administration.Data.Services
                             var failureMessage = new ImportReturnMessage
                             {
                                 MessageType = "Error",
-                                Message = "Failed to create " + successfulGroup.Name[defaultLanguage.Name]
+                                Message = "Failed to create " + groupImport.Name[defaultLanguage.Name]
                             };
                             importResult.Messages.Add(failureMessage);
                         }
@@ -311,7 +311,7 @@ namespace Administration.Data.Services
                             var failureMessage = new ImportReturnMessage
                             {
                                 MessageType = "Error",
-                                Message = "Failed to create " + successfulOrganisation.Name[defaultLanguage.Name]
+                                Message = "Failed to create " + orgImport.Name[defaultLanguage.Name]
                             };
                             importResult.Messages.Add(failureMessage);
                         }
