@@ -1082,6 +1082,7 @@ namespace Administration.Data.Services
                     else if (property.Name == "UserStatusName")
                     {
                         if (userStatuses.Count() == 0) continue;
+                        expectedHeaders.Add(property.Name);
                     }
                     else if (property.Name == "ExternalIdentifier")
                     {
