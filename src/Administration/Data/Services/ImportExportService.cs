@@ -1993,8 +1993,12 @@ namespace Administration.Data.Services
             {
                 if (!existingUser.CustomProperties.Any(cp => cp.CustomPropertyId == newProperty.CustomPropertyId))
                 {
-                    // A property that had values in several languages is appended once for each
-                    // language entry, and each entry carries only that one language.
+                    // A property that had values in several languages is appended once, with the
+                    // languages of all its entries.
+                    foreach (var translation in importDictionary[newProperty.CustomPropertyId].SelectMany(p => p.Value))
+                    {
+                        newProperty.Value[translation.Key] = translation.Value;
+                    }
                     existingUser.CustomProperties.Add(newProperty);
                 }
             }
