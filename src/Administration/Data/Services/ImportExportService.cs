@@ -262,7 +262,7 @@ namespace Administration.Data.Services
                             var failureMessage = new ImportReturnMessage
                             {
                                 MessageType = "Error",
-                                Message = "Failed to create " + successfulUser.FirstName[defaultLanguage.Name] + " " + successfulUser.LastName[defaultLanguage.Name]
+                                Message = "Failed to create " + userImport.FirstName[defaultLanguage.Name] + " " + userImport.LastName[defaultLanguage.Name]
                             };
                             importResult.Messages.Add(failureMessage);
                         }
@@ -286,7 +286,7 @@ namespace Administration.Data.Services
                             var failureMessage = new ImportReturnMessage
                             {
                                 MessageType = "Error",
-                                Message = "Failed to create " + successfulGroup.Name[defaultLanguage.Name]
+                                Message = "Failed to create " + groupImport.Name[defaultLanguage.Name]
                             };
                             importResult.Messages.Add(failureMessage);
                         }
@@ -311,7 +311,7 @@ namespace Administration.Data.Services
                             var failureMessage = new ImportReturnMessage
                             {
                                 MessageType = "Error",
-                                Message = "Failed to create " + successfulOrganisation.Name[defaultLanguage.Name]
+                                Message = "Failed to create " + orgImport.Name[defaultLanguage.Name]
                             };
                             importResult.Messages.Add(failureMessage);
                         }
@@ -1082,6 +1082,7 @@ namespace Administration.Data.Services
                     else if (property.Name == "UserStatusName")
                     {
                         if (userStatuses.Count() == 0) continue;
+                        expectedHeaders.Add(property.Name);
                     }
                     else if (property.Name == "ExternalIdentifier")
                     {
@@ -1478,9 +1479,9 @@ namespace Administration.Data.Services
             // Gather headers from the first row, handling empty headers
             for (int i = 0; i < worksheet.Columns.Count; i++)
             {
-                // A null cell falls back to a "ColumnN" name. A cell that holds an empty string
+                // A blank cell falls back to a "ColumnN" name. A cell that holds an empty string
                 // stays empty and makes the whole sheet count as empty below.
-                var headerValue = headerRow[i]?.ToString() ?? $"Column{i}";
+                var headerValue = headerRow.IsNull(i) ? $"Column{i}" : headerRow[i].ToString();
                 if (string.IsNullOrEmpty(headerValue))
                 {
                     return new DataTable();
@@ -1992,8 +1993,12 @@ namespace Administration.Data.Services
             {
                 if (!existingUser.CustomProperties.Any(cp => cp.CustomPropertyId == newProperty.CustomPropertyId))
                 {
-                    // A property that had values in several languages is appended once for each
-                    // language entry, and each entry carries only that one language.
+                    // A property that had values in several languages is appended once, with the
+                    // languages of all its entries.
+                    foreach (var translation in importDictionary[newProperty.CustomPropertyId].SelectMany(p => p.Value))
+                    {
+                        newProperty.Value[translation.Key] = translation.Value;
+                    }
                     existingUser.CustomProperties.Add(newProperty);
                 }
             }
