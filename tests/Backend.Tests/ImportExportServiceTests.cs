@@ -24,7 +24,7 @@ public class ImportExportServiceTests
         ["OrgReference"] = "ORG1", ["StartDate"] = "2025-01-01", ["EndDate"] = "2025-01-31"
     };
 
-    // Job 17
+    // Import template
     [Fact]
     public async Task GenerateImportTemplate_Users_HasHeadersPerLanguageProviderAndTermWithMandatoryComments()
     {
@@ -75,7 +75,7 @@ public class ImportExportServiceTests
         Assert.DoesNotContain("Local (SSO Identifier)", headers);
     }
 
-    // Job 14
+    // Validation of an uploaded sheet
     [Fact]
     public async Task ValidateImportRecordsFromStream_UserSheet_GivesFilledRecords()
     {
@@ -185,7 +185,7 @@ public class ImportExportServiceTests
         Assert.Empty(Assert.Single(results, r => r.ImportObject.FirstName["en-GB"] == "Ann").Messages);
     }
 
-    // Job 15
+    // Import
     [Fact]
     public async Task ImportRecords_Users_CreatesNewAndUpdatesExisting()
     {
@@ -300,7 +300,7 @@ public class ImportExportServiceTests
             OrgReference = "ORG1", MainRole = "Learner", Archived = true, User = new() { UserId = Guid.NewGuid() } }
     };
 
-    // Job 16
+    // Export
     [Fact]
     public async Task ExportRecords_Users_MatchesTemplateAndReimports()
     {
