@@ -580,8 +580,8 @@ public async Task<GroupApiModel> GetGroupByReferenceInHierarchyAsync(string refe
             try
             {
                 await _myprogressUserDataService.UpdateGroup(id, group.OrganisationId, group, tenantId);
-                var t = await _tenantDataService.GetTenant(new Guid(tenantId));
-                if (t != null && t.HasMyShowcase)
+                var tenant = await _tenantDataService.GetTenant(new Guid(tenantId));
+                if (tenant != null && tenant.HasMyShowcase)
                 {
                     // Each member's Groups list is filled before the users service is called, so
                     // that service receives full memberships.
@@ -653,8 +653,8 @@ public async Task<GroupApiModel> GetGroupByReferenceInHierarchyAsync(string refe
             catch { }
             try
             {
-                var t = await _tenantDataService.GetTenant(new Guid(tenantId));
-                if (t != null && t.HasMyShowcase)
+                var tenant = await _tenantDataService.GetTenant(new Guid(tenantId));
+                if (tenant != null && tenant.HasMyShowcase)
                 {
 
                     await _myusersUserDataService.DeleteOrgOrGroup(id, tenantId);
@@ -826,7 +826,7 @@ public async Task<GroupApiModel> GetGroupByReferenceInHierarchyAsync(string refe
                 var filterSql = string.Format(GetUsersInGroupsByReferencesQuery, parameterNames);
 
                 // Execute the query for the current batch and append the results
-                var batchResult = await _connectionProvider.ExecuteListQueryAsync<UserInGroup>(filterSql.ToString(), sqlParams.ToArray());
+                var batchResult = await _connectionProvider.ExecuteListQueryAsync<UserInGroup>(filterSql, sqlParams.ToArray());
                 result.AddRange(batchResult);
 
                 // Move to the next batch
