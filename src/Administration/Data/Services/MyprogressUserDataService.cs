@@ -40,7 +40,6 @@ namespace Administration.Data.Services
             string? shortcode = null;
             // Ten characters are requested; the returned value is passed to CreateAspnetUser.
             var password = await CreatePassword(10);
-            var referer = mpUrl;
 
             var roles = await _roleDataService.GetAllRolesNonHierarchy();
             var role = roles.FirstOrDefault(a => a.RoleId == user.RoleId);
@@ -49,7 +48,7 @@ namespace Administration.Data.Services
 
             // The shortcode is always null here, so the database is found from the tenant's
             // primary URL alone.
-            var connString = await _applicationSettingsProvider.GetMPConnectionStringFromReplyUrlOrShortCodeAsync(referer, shortcode);
+            var connString = await _applicationSettingsProvider.GetMPConnectionStringFromReplyUrlOrShortCodeAsync(mpUrl, shortcode);
 
             try
             {
@@ -241,7 +240,7 @@ END
 
             // Uses the first non-empty localised name, whatever its language, and throws if every
             // name is empty.
-            var name = model.Name.First(a => !string.IsNullOrEmpty(a.Value)).Value.ToString();
+            var name = model.Name.First(a => !string.IsNullOrEmpty(a.Value)).Value;
             var orgInt = await CreateOrganisationInt(name, connString, parentId);
 
             // Group types are inserted before the organisation row; CreateGroupTypes skips ids
@@ -314,7 +313,7 @@ END
         /// </summary>
         private async Task CreateGroupTypes(GroupType gt, int orgInt, string connString)
         {
-            var name = gt.Name.First(a => !string.IsNullOrEmpty(a.Value)).Value.ToString();
+            var name = gt.Name.First(a => !string.IsNullOrEmpty(a.Value)).Value;
             var query = @"
 				IF NOT EXISTS (
     SELECT 1 FROM [dbo].[ef_GroupType] WHERE [Id] = @GroupTypeId
@@ -362,7 +361,7 @@ END
 
             var connString = await _applicationSettingsProvider.GetMPConnectionStringFromReplyUrlOrShortCodeAsync(tenant.PrimaryUrl, null);
 
-            var name = model.Name.First(a => !string.IsNullOrEmpty(a.Value)).Value.ToString();
+            var name = model.Name.First(a => !string.IsNullOrEmpty(a.Value)).Value;
 
             var gracePeriodValue = model.CustomProperties?.FirstOrDefault(p => p.Reference == "gracePeriod")?.Value.FirstOrDefault(v => v.Value != null).Value;
             int? gracePeriod = int.TryParse(gracePeriodValue, out var parsedGracePeriod) ? parsedGracePeriod : null;
@@ -535,7 +534,7 @@ WHERE o2.id = @organisationId
 
             var connString = await _applicationSettingsProvider.GetMPConnectionStringFromReplyUrlOrShortCodeAsync(tenant.PrimaryUrl, null);
 
-            var name = model.Name.First(a => !string.IsNullOrEmpty(a.Value)).Value.ToString();
+            var name = model.Name.First(a => !string.IsNullOrEmpty(a.Value)).Value;
 
             var orgInt = await GetOrganisationInt(parentId, connString);
             // Memberships are written before the group row itself exists.
@@ -607,7 +606,7 @@ WHERE o2.id = @organisationId
 
             var connString = await _applicationSettingsProvider.GetMPConnectionStringFromReplyUrlOrShortCodeAsync(tenant.PrimaryUrl, null);
 
-            var name = model.Name.First(a => !string.IsNullOrEmpty(a.Value)).Value.ToString();
+            var name = model.Name.First(a => !string.IsNullOrEmpty(a.Value)).Value;
 
             if (!await OrganisationExists(groupId, connString))
             {
@@ -735,7 +734,7 @@ DELETE FROM [dbo].[aspnet_Users] WHERE UserID =@userId";
             var defaultLanguage = languages.First(l=>l.Default==true);
 
             var connString = await _applicationSettingsProvider.GetMPConnectionStringFromReplyUrlOrShortCodeAsync(tenant.PrimaryUrl, null);
-            var existUser = await GetUserById(userId, connString);
+            var userExists = await UserExists(userId, connString);
 
             var externalIdentifier = "";
             var roles = await _roleDataService.GetAllRolesNonHierarchy();
@@ -747,9 +746,9 @@ DELETE FROM [dbo].[aspnet_Users] WHERE UserID =@userId";
                 externalIdentifier = user.ExternalIdentifier;
             }
 
-            // GetUserById maps a missing row to false, so null is not expected here. Both values
+            // UserExists maps a missing row to false, so null is not expected here. Both values
             // mean "create".
-            if ((existUser == null || existUser == false))
+            if ((userExists == null || userExists == false))
             {
                 // The external identifier is passed as userId2, and the email serves as both user
                 // name and email.
@@ -781,9 +780,9 @@ DELETE FROM [dbo].[aspnet_Users] WHERE UserID =@userId";
                 await CreateUpdateProfile(userId, "UniqueIdentifier", user.ExternalIdentifier, connString);
                 await CreateUpdateProfile(userId, "UserId2", user.ExternalIdentifier, connString);
             }
-            var userIds = user.Groups?.Select(a => a.GroupId).ToList();
+            var groupIds = user.Groups?.Select(a => a.GroupId).ToList();
             // Groups absent from user.Groups are soft-deleted before the listed ones are added.
-            await DeleteUsersGroups(userId, userIds, connString);
+            await DeleteUsersGroups(userId, groupIds, connString);
            
                 if (user.Groups != null)
                 {
@@ -959,7 +958,7 @@ WHERE Id IN (
         /// Returns true when a row exists and false otherwise; a missing row never surfaces as
         /// null.
         /// </summary>
-        private async Task<bool?> GetUserById(Guid userId, string connString)
+        private async Task<bool?> UserExists(Guid userId, string connString)
         {
 
 
