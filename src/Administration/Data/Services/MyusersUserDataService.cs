@@ -64,8 +64,8 @@ public class MyusersUserDataService : ExternalUserDataService, IMyusersUserDataS
             var groupType = 2; //default to organisation in case it's not set "MyShowcase group type" in MS Admin
             if (model.GroupTypeId.HasValue)
             {
-                var group = await _groupTypeDataService.GetGroupTypeById(model.GroupTypeId.Value);
-                groupType = this.GetLegacyGroupType(group);
+                var groupTypeModel = await _groupTypeDataService.GetGroupTypeById(model.GroupTypeId.Value);
+                groupType = this.GetLegacyGroupType(groupTypeModel);
             }
 
             var organisation = new Organisation
@@ -135,8 +135,8 @@ public class MyusersUserDataService : ExternalUserDataService, IMyusersUserDataS
             var groupType = 2; //default to organisation in case it's not set "MyShowcase group type" in MS Admin
             if (model.GroupTypeId.HasValue)
             {
-                var group = await _groupTypeDataService.GetGroupTypeById(model.GroupTypeId.Value);
-                groupType = this.GetLegacyGroupType(group);
+                var groupTypeModel = await _groupTypeDataService.GetGroupTypeById(model.GroupTypeId.Value);
+                groupType = this.GetLegacyGroupType(groupTypeModel);
             }
 
             var organisation = new Organisation
@@ -602,8 +602,8 @@ public class MyusersUserDataService : ExternalUserDataService, IMyusersUserDataS
 
                 var isAdmin = IsAdmin(role);
 
-                var existingUser = await GetUserById(userId, connStringMyusers);
-                if (!existingUser.HasValue || !existingUser.Value)
+                var userExists = await UserExists(userId, connStringMyusers);
+                if (!userExists.HasValue || !userExists.Value)
                 {
                     var password = await CreatePassword(10);
 
@@ -847,8 +847,8 @@ public class MyusersUserDataService : ExternalUserDataService, IMyusersUserDataS
       
         var firstNameValue = TranslatedPropertyUtils.GetTranslationValue(user.FirstName, defaultLanguageCode);
         var lastNameValue = TranslatedPropertyUtils.GetTranslationValue(user.LastName, defaultLanguageCode);
-        var familyName = user.Reference ?? "";
-        var uniqueIdm = user.ExternalIdentifier ?? "";
+        var userId2 = user.Reference ?? "";
+        var externalId = user.ExternalIdentifier ?? "";
 
         // profile data dictionary
         if (!string.IsNullOrEmpty(firstNameValue))
@@ -880,19 +880,19 @@ public class MyusersUserDataService : ExternalUserDataService, IMyusersUserDataS
             await CreateUpdateProfile(userId, "UniqueIdentifier", user.ExternalIdentifier, connStringMyusers);
         }
 
-        await CreateUpdateProfile(userId, "UserId2", familyName, connStringMyusers);
+        await CreateUpdateProfile(userId, "UserId2", userId2, connStringMyusers);
 
-        await CreateUpdateEfUserProfile(userId, firstNameValue, lastNameValue, uniqueIdm, userId, connStringMyusers);
+        await CreateUpdateEfUserProfile(userId, firstNameValue, lastNameValue, externalId, userId, connStringMyusers);
 
         await CreateUpdateEfEmailAddresses(userId, new List<Email> { new Email { EmailAddress = email, Verified = true, Primary = true } }, userId, connStringMyusers);
 
         var userStatus = "";
         if(user.UserStatusId.HasValue)
         {
-            var us = await _userStatusDataService.GetUserStatus(user.UserStatusId.Value);
-            if(us != null)
+            var status = await _userStatusDataService.GetUserStatus(user.UserStatusId.Value);
+            if(status != null)
             {
-                userStatus = us.Name.FirstOrDefault(us => us.Value != null).Value;
+                userStatus = status.Name.FirstOrDefault(name => name.Value != null).Value;
             }
         }
         if (!string.IsNullOrEmpty(userStatus))
@@ -1212,7 +1212,7 @@ public class MyusersUserDataService : ExternalUserDataService, IMyusersUserDataS
         }
     }
 
-    private async Task<bool?> GetUserById(Guid userId, string connString)
+    private async Task<bool?> UserExists(Guid userId, string connString)
     {
 
         var sql = @"
