@@ -1585,7 +1585,7 @@ namespace Administration.Data.Services
         /// SSO columns are expanded per language or provider, and every other column is handled as
         /// a plain value.
         /// </summary>
-        private void ProcessDataRow<T>(T record, DataRow dataRow, PropertyInfo[] properties, List<LocalizationModel>? languages, List<UserCustomProperty>? customPropertyValues, List<ExternalAuthentication>? externalAuthentications, string userExtenalIdentifierTerm)
+        private void ProcessDataRow<T>(T record, DataRow dataRow, PropertyInfo[] properties, List<LocalizationModel>? languages, List<UserCustomProperty>? customProperties, List<ExternalAuthentication>? externalAuthentications, string userExtenalIdentifierTerm)
         {
             foreach (var property in properties)
             {
@@ -1597,7 +1597,7 @@ namespace Administration.Data.Services
                     }
                     else if (property.PropertyType == typeof(List<UserCustomPropertyValue>))
                     {
-                        HandleUserCustomPropertyValue(record, property, dataRow, languages, customPropertyValues);
+                        HandleUserCustomPropertyValue(record, property, dataRow, languages, customProperties);
                     }
                     else if (property.PropertyType == typeof(List<UserExternalAuthentication>) && externalAuthentications != null)
                     {
@@ -1859,11 +1859,11 @@ namespace Administration.Data.Services
         /// </summary>
         private async Task<User> ImportUserObject(UserRecord userImport, string tenantId, string authToken, string creatorUserId)
         {
-            var formattedGroupsDictionary = userImport.GroupRoleIdDictionary.Select(x => x.Key).ToList();
+            var groups = userImport.GroupRoleIdDictionary.Select(x => x.Key).ToList();
 
-            if (formattedGroupsDictionary.Any())
+            if (groups.Any())
             {
-                foreach (var group in formattedGroupsDictionary)
+                foreach (var group in groups)
                 {
                     if (userImport.GroupRoleIdDictionary.TryGetValue(group, out var groupRole))
                     {
@@ -1878,7 +1878,7 @@ namespace Administration.Data.Services
 
             if (userImport.User != null)
             {
-                UpdateExistingUser(userImport.User, userImport, formattedGroupsDictionary);
+                UpdateExistingUser(userImport.User, userImport, groups);
                 var updatedUser = await _userDataService.UpdateUser(userImport.User.UserId, userImport.User, tenantId, userImport.User.OrganisationId);
                 return updatedUser;
             }
@@ -1894,7 +1894,7 @@ namespace Administration.Data.Services
                     RoleId = userImport.RoleId,
                     ExternalIdentifier = userImport.ExternalIdentifier,
                     Verified = false, //Intentionally overwrite this during create
-                    Groups = formattedGroupsDictionary,
+                    Groups = groups,
                     Archived = userImport.Archived,
                     Reference = userImport.Reference,
                     TermsAccepted = userImport.TermsAccepted,
