@@ -139,11 +139,11 @@ namespace Administration.Data.Services
 
                 // With createIfNotExists false, missing groups are left out of the result instead
                 // of raising an error.
-                if (group == null & createIfNotExists)
+                if (group == null && createIfNotExists)
                 {
-                    var groupModel = new Models.Structure.TranslatedProperty { {defaultLanguageName, groupName} };
-                    var newGroupModel = new Models.Structure.Group {OrganisationId = System.Guid.Parse(parentId), Name = groupModel};
-                    group = await _groupDataService.CreateGroupNonHierarchy(newGroupModel, topLevelOrgId, creatorId);
+                    var translatedName = new Models.Structure.TranslatedProperty { {defaultLanguageName, groupName} };
+                    var newGroup = new Models.Structure.Group {OrganisationId = System.Guid.Parse(parentId), Name = translatedName};
+                    group = await _groupDataService.CreateGroupNonHierarchy(newGroup, topLevelOrgId, creatorId);
                 }
 
                 if (group != null)
