@@ -43,7 +43,7 @@ public class AzureStorageService : IAzureStorageService
             var prefix = tenantId.ToLower() + "/" + userId.ToLower() + "/";
             // A fresh GUID per upload means two uploads of the same file never overwrite each
             // other.
-            var fileId = Guid.NewGuid().ToString() ?? "";
+            var fileId = Guid.NewGuid().ToString();
             string blobPath = prefix + fileId;
 
             BlobClient blobClient = containerClient.GetBlobClient(blobPath);
